@@ -1,3 +1,4 @@
+using System.IO;
 using TSentinelVault.Models;
 
 namespace TSentinelVault.Services;
