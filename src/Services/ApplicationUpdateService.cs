@@ -30,7 +30,10 @@ public sealed class ApplicationUpdateService : IDisposable
         response.EnsureSuccessStatusCode();
         await using var stream = await response.Content.ReadAsStreamAsync();
         var release = await BillingClient.ReadJsonAsync<ApplicationRelease>(stream, CancellationToken.None);
-        return release.Version > CurrentVersion ? new ApplicationUpdateInfo(CurrentVersion, release) : null;
+        // The feed writes three parts ("1.2.0") and the assembly four; missing parts count as 0,
+        // so "1.0.0" equals 1.0.0.0 rather than sorting below it.
+        var released = new Version(release.Version.Major, release.Version.Minor, Math.Max(release.Version.Build, 0), Math.Max(release.Version.Revision, 0));
+        return released > CurrentVersion ? new ApplicationUpdateInfo(CurrentVersion, release) : null;
     }
 
     /// <summary>
