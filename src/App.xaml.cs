@@ -15,6 +15,9 @@ public partial class App : Application
     {
         base.OnStartup(e);
         DesktopLanguage.Initialize();
+        // An implicit Window style skips derived windows, so every window is translated through a
+        // class handler instead.
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(Window_Loaded));
         // Closing the login dialog must not end the app while no main window exists; the mode
         // switches once the vault window is shown.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
