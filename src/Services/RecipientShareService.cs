@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -50,18 +51,19 @@ public sealed class RecipientShareService
         using var recipientKey = ECDiffieHellman.Create();
         recipientKey.ImportSubjectPublicKeyInfo(Convert.FromBase64String(contact.PublicKey), out _);
         using var ephemeral = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var sender = OwnCard(session);
-        var header = JsonSerializer.SerializeToUtf8Bytes(new PackageHeader(contact.ProfileId, sender.ProfileId, sender.DisplayName,
-            Convert.ToBase64String(ephemeral.ExportSubjectPublicKeyInfo()), item.Name, Guid.NewGuid()), JsonOptions);
-        var key = DeriveKey(ephemeral.DeriveRawSecretAgreement(recipientKey.PublicKey), header);
+        var fileId = Guid.NewGuid();
+        var header = JsonSerializer.SerializeToUtf8Bytes(new PackageHeader(contact.ProfileId, session.Profile.Id, session.Profile.DisplayName,
+            Convert.ToBase64String(ephemeral.ExportSubjectPublicKeyInfo()), item.Name, fileId), JsonOptions);
         var plaintext = await session.Storage.DecryptToTemporaryFileAsync(item);
         var content = TempFileService.CreatePath("content.tsvlt");
+        var key = DeriveKey(ephemeral.DeriveRawSecretAgreement(recipientKey.PublicKey), header);
         try
         {
-            await CryptoService.EncryptFileAsync(plaintext, content, key, JsonSerializer.Deserialize<PackageHeader>(header, JsonOptions)!.FileId, progress);
+            await CryptoService.EncryptFileAsync(plaintext, content, key, fileId, progress);
             await using var output = new FileStream(path, FileMode.Create, FileAccess.Write);
             await output.WriteAsync(PackageMagic);
-            await output.WriteAsync(BitConverter.GetBytes(header.Length));
+            var length = new byte[4]; BinaryPrimitives.WriteInt32LittleEndian(length, header.Length);
+            await output.WriteAsync(length);
             await output.WriteAsync(header);
             await using var input = File.OpenRead(content);
             await input.CopyToAsync(output);
@@ -89,7 +91,7 @@ public sealed class RecipientShareService
                 var prefix = new byte[PackageMagic.Length + 4];
                 if (await input.ReadAtLeastAsync(prefix, prefix.Length, false) < prefix.Length || !prefix.AsSpan(0, PackageMagic.Length).SequenceEqual(PackageMagic))
                     throw new InvalidDataException("ไฟล์นี้ไม่ใช่ไฟล์แชร์ .tshare");
-                int length = BitConverter.ToInt32(prefix, PackageMagic.Length);
+                int length = BinaryPrimitives.ReadInt32LittleEndian(prefix.AsSpan(PackageMagic.Length));
                 if (length is <= 0 or > 64 * 1024) throw new InvalidDataException("ส่วนหัวของไฟล์แชร์ไม่ถูกต้อง");
                 headerBytes = new byte[length];
                 await input.ReadExactlyAsync(headerBytes);
