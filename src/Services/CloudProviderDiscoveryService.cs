@@ -31,8 +31,7 @@ public static class CloudProviderDiscoveryService
         foreach (var folder in new[] { Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolder.ApplicationData })
             candidates.AddRange(ReadDropboxPaths(Path.Combine(Environment.GetFolderPath(folder), "Dropbox", "info.json")));
         // Google Drive's default streaming mode shows up as a drive labelled "Google Drive".
-        candidates.AddRange(DriveInfo.GetDrives().Where(drive => drive.IsReady && drive.VolumeLabel == "Google Drive")
-            .Select(drive => Path.Combine(drive.RootDirectory.FullName, "My Drive")));
+        candidates.AddRange(DriveInfo.GetDrives().Where(IsGoogleDrive).Select(drive => Path.Combine(drive.RootDirectory.FullName, "My Drive")));
 
         var vault = string.IsNullOrWhiteSpace(currentVaultPath) ? null : Path.GetFullPath(currentVaultPath);
         return candidates.Where(path => !string.IsNullOrWhiteSpace(path) && Directory.Exists(path))
@@ -42,6 +41,13 @@ public static class CloudProviderDiscoveryService
             .OrderByDescending(path => vault is not null && vault.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             .Select(path => new CloudLocation(path))
             .ToList();
+    }
+
+    // A drive that refuses to give its label (no access, ejected meanwhile) is simply not offered.
+    private static bool IsGoogleDrive(DriveInfo drive)
+    {
+        try { return drive.IsReady && drive.VolumeLabel == "Google Drive"; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 
     private static IEnumerable<string?> ReadDropboxPaths(string infoPath)
