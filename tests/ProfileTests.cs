@@ -49,8 +49,12 @@ public class ProfileTests
         var (_, created, session) = await TestData.CreateUnlockedAsync();
         session.Dispose();
         TestData.UseFreshDataHome();
+        // Carried to another place: the original folder is gone, so only the chosen folder is valid.
+        var carried = Path.Combine(TestData.NewFolder(), "carried");
+        Directory.Move(created.Profile.VaultPath, carried);
         var profiles = new ProfileService();
-        var imported = await profiles.ImportProfileAsync(created.Profile.VaultPath);
+        var imported = await profiles.ImportProfileAsync(carried);
+        Assert.Equal(carried, imported.VaultPath);
         Assert.Equal(created.Profile.Id, Assert.Single(await profiles.LoadProfilesAsync()).Id);
         (await profiles.UnlockAsync(imported, TestData.Password)).Dispose();
         await Assert.ThrowsAsync<FileNotFoundException>(() => profiles.ImportProfileAsync(TestData.NewFolder()));

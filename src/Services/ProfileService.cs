@@ -124,10 +124,10 @@ public sealed class ProfileService
         if (!File.Exists(Path.Combine(vaultPath, ".tsvault", "index.tsidx"))) throw new InvalidDataException("ไม่พบดัชนีคลังเข้ารหัสในโฟลเดอร์ที่เลือก");
         await using var stream = File.OpenRead(profileFile);
         var profile = await JsonSerializer.DeserializeAsync<ProfileDescriptor>(stream, JsonOptions) ?? throw new InvalidDataException("อ่านข้อมูลโปรไฟล์ไม่ได้");
-        ValidateDescriptor(profile);
         // The stored path is replaced with the folder the user chose, so an imported vault works
         // after being moved or opened from another machine.
         profile.VaultPath = vaultPath;
+        ValidateDescriptor(profile);
         await UpsertRegistryAsync(profile);
         return profile;
     }

@@ -58,7 +58,8 @@ public static class TempFileService
             using var process = Process.GetProcessById(processId);
             return !process.HasExited;
         }
-        catch (ArgumentException)
+        // A process this user cannot open (access denied) is not one of this user's runs.
+        catch (Exception ex) when (ex is ArgumentException or System.ComponentModel.Win32Exception)
         {
             return false;
         }
