@@ -77,9 +77,16 @@ public partial class BatchEditWindow : Window
         }
         _session.State.AddAudit("จัดการหลายไฟล์", $"{_items.Length:N0} ไฟล์");
         // Changes are written in one save after the loop. The dialog only closes once that save
-        // has finished.
-        await _session.Storage.SaveStateAsync(_session.State);
-        DialogResult = true;
+        // has finished; a failed save keeps it open with the error shown.
+        try
+        {
+            await _session.Storage.SaveStateAsync(_session.State);
+            DialogResult = true;
+        }
+        catch (Exception ex)
+        {
+            ErrorText.Text = ex.Message;
+        }
     }
 
     private sealed record FolderChoice(Guid? Id, string Display);

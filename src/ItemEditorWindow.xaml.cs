@@ -43,8 +43,9 @@ public partial class ItemEditorWindow : Window
             RetentionModeInput.SelectedIndex = 1;
             var local = expire.ToLocalTime();
             ExpireDateInput.SelectedDate = local.Date;
-            // Written as HH:mm to match the format Save_Click parses.
-            ExpireTimeInput.Text = local.ToString("HH:mm");
+            // Written as HH:mm with the invariant colon to match the format Save_Click parses; a
+            // bare ":" in a format string is the locale's time separator.
+            ExpireTimeInput.Text = local.ToString("HH:mm", CultureInfo.InvariantCulture);
         }
         else if (item.ConfirmEveryDays is { } confirmDays)
         {

@@ -619,8 +619,16 @@ public partial class MainWindow : Window
         var confirm = MessageBox.Show(this, $"ลบไฟล์เข้ารหัส {items.Count:N0} รายการถาวรหรือไม่?\nการกระทำนี้ย้อนกลับไม่ได้", "ยืนยันการลบหลายไฟล์", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
         if (confirm != MessageBoxResult.Yes) return;
         // The selection is copied first because deleting items changes the state the selection
-        // came from.
-        foreach (var item in items.ToArray()) await _session.Storage.DeleteItemAsync(_session.State, item, "ผู้ใช้ลบหลายรายการ");
+        // came from. A failure stops the batch; the items deleted before it stay deleted and the view
+        // is refreshed to show them gone.
+        try
+        {
+            foreach (var item in items.ToArray()) await _session.Storage.DeleteItemAsync(_session.State, item, "ผู้ใช้ลบหลายรายการ");
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "ลบไม่สำเร็จ", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         ReloadNavigation();
         RefreshView();
     }
@@ -935,7 +943,16 @@ public partial class MainWindow : Window
 
     private async Task SaveAndRefreshAsync()
     {
-        await _session.Storage.SaveStateAsync(_session.State);
+        // The callers are async void handlers, so a failed save is shown here rather than ending
+        // the program.
+        try
+        {
+            await _session.Storage.SaveStateAsync(_session.State);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "บันทึกไม่สำเร็จ", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         ReloadNavigation();
         RefreshView();
     }

@@ -92,8 +92,15 @@ public partial class PreviewWindow : Window
 
         try
         {
-            _temporaryPath = TempFileService.CreatePath(item.Name);
-            await _session.Storage.ExportFileAsync(item, _temporaryPath, progress);
+            var path = _temporaryPath = TempFileService.CreatePath(item.Name);
+            await _session.Storage.ExportFileAsync(item, path, progress);
+            // Closing the window during the export clears the path; the decrypted file is then
+            // nobody's, so it is removed here instead of being shown.
+            if (_temporaryPath != path)
+            {
+                TempFileService.TryDelete(path);
+                return;
+            }
             LoadingPanel.Visibility = Visibility.Collapsed;
 
             switch (item.Kind)

@@ -27,7 +27,11 @@ public partial class ShareContactsWindow
         ReloadContacts();
         // Saves state once the window loads, so an identity created by EnsureIdentity above is
         // persisted before the user shares anything.
-        Loaded += async (_, _) => await _session.Storage.SaveStateAsync(_session.State);
+        Loaded += async (_, _) =>
+        {
+            try { await _session.Storage.SaveStateAsync(_session.State); }
+            catch (Exception ex) { ShowError(ex); }
+        };
     }
 
     private void ReloadContacts()
@@ -92,7 +96,8 @@ public partial class ShareContactsWindow
         // Removes every entry with this ProfileId, not only the selected instance.
         _session.State.ShareContacts.RemoveAll(c => c.ProfileId == contact.ProfileId);
         _session.State.AddAudit("ลบผู้รับที่เชื่อถือ", contact.DisplayName);
-        await _session.Storage.SaveStateAsync(_session.State);
+        try { await _session.Storage.SaveStateAsync(_session.State); }
+        catch (Exception ex) { ShowError(ex); }
         ReloadContacts();
     }
 

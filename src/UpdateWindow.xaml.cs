@@ -60,7 +60,7 @@ public partial class UpdateWindow
             if (!verified)
                 throw new InvalidDataException("ตรวจสอบตัวติดตั้งก่อนเปิดไม่สำเร็จ");
             // Set before launching so the finally block keeps the buttons disabled and the Closing
-            // handler lets shutdown proceed.
+            // handler lets shutdown proceed; the catch clears it if the launch throws.
             _launching = true;
             ApplicationUpdateService.LaunchInstaller(installer);
             Application.Current.Shutdown();
@@ -71,6 +71,8 @@ public partial class UpdateWindow
         }
         catch (Exception ex)
         {
+            // A launch that failed leaves the program running, so the buttons come back for a retry.
+            _launching = false;
             FooterStatusText.Text = ex.Message;
             MessageBox.Show(this, ex.Message, "อัปเดตไม่สำเร็จ", MessageBoxButton.OK, MessageBoxImage.Error);
         }

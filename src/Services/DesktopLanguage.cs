@@ -279,24 +279,26 @@ public static class DesktopLanguage
         // would usually find nothing to change anyway, because translated text is not a key in the
         // same-direction table.
         if (!visited.Add(root)) return;
-        if (root is Window window) window.Title = Translate(window.Title);
+        // SetCurrentValue keeps a data binding in place, where a plain assignment would replace it
+        // with a fixed value that no longer follows its source.
+        if (root is Window window) window.SetCurrentValue(Window.TitleProperty, Translate(window.Title));
         if (root is TextBlock text)
         {
             // Assigning Text replaces all inlines, so it is used only when the TextBlock has none.
             // Formatted text is translated one Run at a time, so each Run's text must be a whole
             // table entry on its own.
-            if (text.Inlines.Count == 0) text.Text = Translate(text.Text);
-            else foreach (var run in text.Inlines.OfType<Run>()) run.Text = Translate(run.Text);
+            if (text.Inlines.Count == 0) text.SetCurrentValue(TextBlock.TextProperty, Translate(text.Text));
+            else foreach (var run in text.Inlines.OfType<Run>()) run.SetCurrentValue(Run.TextProperty, Translate(run.Text));
         }
         // Only plain string content is replaced here. Non-string content such as panels is reached
         // by the tree walk below.
-        if (root is ContentControl content && content.Content is string s) content.Content = Translate(s);
-        if (root is HeaderedContentControl header && header.Header is string h) header.Header = Translate(h);
-        if (root is FrameworkElement element && element.ToolTip is string tip) element.ToolTip = Translate(tip);
+        if (root is ContentControl content && content.Content is string s) content.SetCurrentValue(ContentControl.ContentProperty, Translate(s));
+        if (root is HeaderedContentControl header && header.Header is string h) header.SetCurrentValue(HeaderedContentControl.HeaderProperty, Translate(h));
+        if (root is FrameworkElement element && element.ToolTip is string tip) element.SetCurrentValue(FrameworkElement.ToolTipProperty, Translate(tip));
         // GridView columns are not in the logical or visual tree, so their headers are reached
         // only through the ListView here.
         if (root is ListView list && list.View is GridView grid) foreach (var column in grid.Columns)
-                if (column.Header is string c) column.Header = Translate(c);
+                if (column.Header is string c) column.SetCurrentValue(GridViewColumn.HeaderProperty, Translate(c));
         foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()) ApplyCore(child, visited);
         // VisualTreeHelper accepts only Visual or Visual3D. Visual children exist only where
         // templates have already been applied, so template parts built later stay untranslated

@@ -205,6 +205,9 @@ public sealed class VaultRelocationService
                 session.Profile.VaultPath = sourcePath;
                 try
                 {
+                    // The copy goes back under its temporary name, so the cleanup below removes
+                    // it and a retry finds the destination free.
+                    Directory.Move(destinationPath, temporaryPath);
                     await _updateProfile(session.Profile);
                 }
                 catch
